@@ -86,7 +86,7 @@ namespace EagleInstaller
         {
             try
             {
-                string exePath = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "EagleInstaller.exe");
+                string exePath = Assembly.GetEntryAssembly()?.Location ?? Path.Combine(AppContext.BaseDirectory, "EagleInstaller.exe");
                 using var sha256 = SHA256.Create();
                 using var stream = File.OpenRead(exePath);
                 var hash = sha256.ComputeHash(stream);
@@ -157,14 +157,14 @@ namespace EagleInstaller
         {
             return !File.Exists(existingManifestPath)
                 ? null
-                : await File.ReadAllTextAsync(existingManifestPath);
+                : await Task.Run(() => File.ReadAllText(existingManifestPath));
         }
         
         private async Task<string> RemoteManifestText()
         {
             using var response = await _httpClient.GetAsync(new Uri(ServiceUrl, RemoteManifestName));
             response.EnsureSuccessStatusCode();
-            await using var responseStream = await response.Content.ReadAsStreamAsync();
+            using var responseStream = await response.Content.ReadAsStreamAsync();
             using var reader = new StreamReader(responseStream);
             var manifestContent = await reader.ReadToEndAsync();
             // Only the verified body, without the signature line, leaves this method. The stored
@@ -203,7 +203,7 @@ namespace EagleInstaller
             // The cut is at the first '=', so '=' padding at the end of the base64 stays in the
             // signature.
             var signatureB64 = signatureLine.Substring(signatureLine.IndexOf('=') + 1).Trim();
-            var content = string.Join('\n', lines.Skip(1));
+            var content = string.Join("\n", lines.Skip(1));
             
             try
             {
@@ -265,7 +265,7 @@ namespace EagleInstaller
                 ? new ShaDictionary()
                 : new List<string>(text.Split('\n')
                         .Where(str => str.Length > 0 && str[0] != '#').ToList())
-                    .Select(str => str.Split("  "))
+                    .Select(str => str.Split(new[] { "  " }, StringSplitOptions.None))
                     .ToDictionary(strs => strs[1], strs => strs[0]);
         }
         
@@ -300,7 +300,7 @@ namespace EagleInstaller
             var baseFull = Path.GetFullPath(string.IsNullOrEmpty(localDir) ? "." : localDir);
             // The trailing separator stops "C:\app" from accepting "C:\app2\x". A path that
             // resolves to localDir itself is rejected too.
-            if (!baseFull.EndsWith(Path.DirectorySeparatorChar))
+            if (!baseFull.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
                 baseFull += Path.DirectorySeparatorChar;
             }
@@ -334,9 +334,9 @@ namespace EagleInstaller
             {
                 using var response = await _httpClient.GetAsync(new Uri(ServiceUrl, RemotePrefix + remotePath));
                 response.EnsureSuccessStatusCode();
-                await using var responseStream = await response.Content.ReadAsStreamAsync();
+                using var responseStream = await response.Content.ReadAsStreamAsync();
                 using var sha = SHA256.Create();
-                await using (var fileStream = File.Create(tempPath))
+                using (var fileStream = File.Create(tempPath))
                 {
                     var buffer = new byte[81920];
                     int bytesRead;
@@ -620,8 +620,8 @@ namespace EagleInstaller
                 {
                     response.EnsureSuccessStatusCode();
                     var totalBytes = response.Content.Headers.ContentLength;
-                    await using var responseStream = await response.Content.ReadAsStreamAsync();
-                    await using var fileStream = File.Create(newInstallerPath);
+                    using var responseStream = await response.Content.ReadAsStreamAsync();
+                    using var fileStream = File.Create(newInstallerPath);
 
                     var buffer = new byte[8192];
                     long totalBytesRead = 0;
@@ -679,7 +679,7 @@ namespace EagleInstaller
                 
                 Logger.WriteLine("New installer downloaded successfully");
                 
-                var currentExePath = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "EagleInstaller.exe");
+                var currentExePath = Assembly.GetEntryAssembly()?.Location ?? Path.Combine(AppContext.BaseDirectory, "EagleInstaller.exe");
                 var startInfo = new ProcessStartInfo
                 {
                     FileName = newInstallerPath,

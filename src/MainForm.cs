@@ -14,7 +14,7 @@ namespace EagleInstaller
         private Label? _statusLabel;
         private Button? _exitButton;
 
-        public string ServerUrl => "https://assets.example";
+        public string ServerUrl => Environment.GetEnvironmentVariable("EAGLE0_SERVER_URL") ?? "https://assets.example";
 
         public MainForm()
         {

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using NSec.Cryptography;
@@ -152,9 +153,9 @@ namespace EagleInstaller
             }
 
             string oldInstallerPath = args[1];
-            // Environment.ProcessPath can be null. In that case this falls back to the expected
+            // Assembly.GetEntryAssembly() can be null. In that case this falls back to the expected
             // executable name next to the app.
-            string currentInstallerPath = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "EagleInstaller.exe");
+            string currentInstallerPath = Assembly.GetEntryAssembly()?.Location ?? Path.Combine(AppContext.BaseDirectory, "EagleInstaller.exe");
 
             var progressForm = new Form
             {
