@@ -27,9 +27,6 @@ namespace EagleInstaller
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             
-            // Clean up any leftover temporary installer files in the temp directory
-            CleanupTempInstallerFiles();
-
             // Only args[0] is checked. The path of the installer to replace must follow as
             // args[1].
             if (args.Length > 0 && args[0] == "--replace-installer")
@@ -37,6 +34,9 @@ namespace EagleInstaller
                 await HandleInstallerReplacement(args);
                 return;
             }
+
+            // Clean up any leftover temporary installer files in the temp directory
+            CleanupTempInstallerFiles();
 
             // Handle help flag
             if (args.Length > 0 && (args[0] == "--help" || args[0] == "-h"))
@@ -132,7 +132,7 @@ namespace EagleInstaller
             try
             {
                 // Clean up old temporary installer files in the temp directory
-                string tempInstallerDir = Path.Combine(Path.GetTempPath(), "eagle0_installer_update");
+                string tempInstallerDir = Path.Combine(Path.GetTempPath(), "fendatix_installer_update");
                 if (Directory.Exists(tempInstallerDir))
                 {
                     Directory.Delete(tempInstallerDir, true);

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace EagleInstaller.Tests
@@ -35,6 +36,33 @@ namespace EagleInstaller.Tests
             Assert.True(File.Exists(site.Installed("manifest.txt")));
             Assert.Equal("{\"invitation_code\":\"AB12\"}", File.ReadAllText(site.Installed("invitation.json")));
             Assert.Contains("Eagle0 stand-in started", output);
+        }
+
+        [Fact]
+        public void ReplacesItselfWithTheAdvertisedInstallerThenInstalls()
+        {
+            using var site = new TestSite();
+            var oldDir = Path.Combine(site.Root, "old");
+            Directory.CreateDirectory(oldDir);
+            var builtDir = Path.GetDirectoryName(TestSite.InstallerPath);
+            foreach (var file in Directory.GetFiles(builtDir).Where(f => f.EndsWith(".exe") || f.EndsWith(".dll")))
+            {
+                File.Copy(file, Path.Combine(oldDir, Path.GetFileName(file)));
+            }
+            var oldBytes = File.ReadAllBytes(TestSite.InstallerPath);
+            var newBytes = oldBytes.Concat(new byte[] { 1, 2, 3 }).ToArray();
+            Directory.CreateDirectory(Path.Combine(site.Site, "assets"));
+            File.WriteAllBytes(Path.Combine(site.Site, "assets", "EagleInstaller.exe"), newBytes);
+            Cdn.Program.Publish(site.Site);
+
+            var oldPath = Path.Combine(oldDir, "EagleInstaller.exe");
+            var (_, output) = site.RunInstaller(oldPath, "");
+
+            Assert.Equal(newBytes, File.ReadAllBytes(oldPath));
+            Assert.Equal(oldBytes, File.ReadAllBytes(oldPath + ".backup"));
+            Assert.Equal(File.ReadAllBytes(site.Served("readme.txt")), File.ReadAllBytes(site.Installed("readme.txt")));
+            Assert.Contains("Eagle0 stand-in started", output);
+            Assert.False(Directory.Exists(Path.Combine(site.Temp, "fendatix_installer_update")), output);
         }
     }
 }
