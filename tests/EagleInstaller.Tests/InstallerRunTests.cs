@@ -51,9 +51,7 @@ namespace EagleInstaller.Tests
             }
             var oldBytes = File.ReadAllBytes(TestSite.InstallerPath);
             var newBytes = oldBytes.Concat(new byte[] { 1, 2, 3 }).ToArray();
-            Directory.CreateDirectory(Path.Combine(site.Site, "assets"));
-            File.WriteAllBytes(Path.Combine(site.Site, "assets", "EagleInstaller.exe"), newBytes);
-            Cdn.Program.Publish(site.Site);
+            site.OfferInstaller(newBytes);
 
             var oldPath = Path.Combine(oldDir, "EagleInstaller.exe");
             var (_, output) = site.RunInstaller(oldPath, "");

@@ -50,6 +50,16 @@ namespace EagleInstaller.Tests
         public string Manifest => Path.Combine(Site, "manifests", "manifest.txt");
 
         /// <summary>
+        /// Serves bytes as the new installer and republishes, so the manifest advertises it.
+        /// </summary>
+        public void OfferInstaller(byte[] bytes)
+        {
+            Directory.CreateDirectory(Path.Combine(Site, "assets"));
+            File.WriteAllBytes(Path.Combine(Site, "assets", "EagleInstaller.exe"), bytes);
+            Cdn.Program.Publish(Site);
+        }
+
+        /// <summary>
         /// Runs an installer with mono and returns its exit code and all that it, and every process
         /// that inherited its output, printed before closing that output.
         /// </summary>
