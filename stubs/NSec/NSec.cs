@@ -3,7 +3,7 @@
 // 32-byte blob and signature verification, the latter handed to BouncyCastle.
 using System;
 using NSec.Cryptography.Formatting;
-using Org.BouncyCastle.Math.EC.Rfc8032;
+using BcEd25519 = Org.BouncyCastle.Math.EC.Rfc8032.Ed25519;
 
 namespace NSec.Cryptography
 {
@@ -20,13 +20,11 @@ namespace NSec.Cryptography
 
         public bool Verify(PublicKey publicKey, byte[] data, byte[] signature)
         {
-            if (publicKey == null) throw new ArgumentNullException(nameof(publicKey));
-            if (data == null) throw new ArgumentNullException(nameof(data));
-            if (signature == null || signature.Length != Org.BouncyCastle.Math.EC.Rfc8032.Ed25519.SignatureSize)
+            if (signature == null || signature.Length != BcEd25519.SignatureSize)
             {
                 return false;
             }
-            return Org.BouncyCastle.Math.EC.Rfc8032.Ed25519.Verify(signature, 0, publicKey.Bytes, 0, data, 0, data.Length);
+            return BcEd25519.Verify(signature, 0, publicKey.Bytes, 0, data, 0, data.Length);
         }
     }
 
@@ -41,12 +39,11 @@ namespace NSec.Cryptography
 
         public static PublicKey Import(SignatureAlgorithm algorithm, byte[] blob, KeyBlobFormat format)
         {
-            if (algorithm == null) throw new ArgumentNullException(nameof(algorithm));
             if (format != KeyBlobFormat.RawPublicKey)
             {
                 throw new NotSupportedException($"Key blob format {format} is not supported");
             }
-            return new PublicKey(RawKeyFormatter.Read(blob, Org.BouncyCastle.Math.EC.Rfc8032.Ed25519.PublicKeySize));
+            return new PublicKey(RawKeyFormatter.Read(blob, BcEd25519.PublicKeySize));
         }
     }
 }
