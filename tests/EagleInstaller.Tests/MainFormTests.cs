@@ -27,7 +27,7 @@ namespace EagleInstaller.Tests
                 Application.DoEvents();
                 Thread.Sleep(10);
             }
-            background.Wait();
+            Assert.True(background.Status == TaskStatus.RanToCompletion, background.Exception?.ToString());
 
             Assert.Contains(panel.Controls.OfType<Label>(), label => label.Text == "Downloading new installer...");
             Assert.Matches(@"^\[\d\d:\d\d:\d\d\] Downloading: readme.txt\r\n$", panel.Controls.OfType<TextBox>().Single().Text);
