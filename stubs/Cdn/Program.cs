@@ -107,7 +107,7 @@ namespace Cdn
             return listener;
         }
 
-        private static string Sha256Hex(string path)
+        public static string Sha256Hex(string path)
         {
             using (var sha = SHA256.Create())
             using (var stream = File.OpenRead(path))

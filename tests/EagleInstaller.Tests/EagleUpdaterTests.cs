@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Xunit;
@@ -104,14 +103,9 @@ namespace EagleInstaller.Tests
         public async Task NeverWritesAnEntryThatClimbsOutOfTheInstallFolder()
         {
             using var site = new TestSite();
-            var escaped = Encoding.UTF8.GetBytes("escaped");
-            File.WriteAllBytes(Path.Combine(site.Site, "outside.txt"), escaped);
-            string sha;
-            using (var sha256 = SHA256.Create())
-            {
-                sha = BitConverter.ToString(sha256.ComputeHash(escaped)).Replace("-", string.Empty).ToLower();
-            }
-            Cdn.Program.WriteManifest(site.Site, $"{sha}  ../outside.txt\n");
+            var served = Path.Combine(site.Site, "outside.txt");
+            File.WriteAllText(served, "escaped");
+            Cdn.Program.WriteManifest(site.Site, $"{Cdn.Program.Sha256Hex(served)}  ../outside.txt\n");
             Directory.CreateDirectory(site.GameDir);
 
             Assert.False(await new EagleUpdater(site.Url).MaybePerformUpdateWithRetries(site.GameDir));
