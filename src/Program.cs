@@ -203,10 +203,12 @@ namespace EagleInstaller
                     }
                     catch (IOException)
                     {
-                        // File still in use, wait a bit more
+                        // File still in use, wait a bit more. The wait blocks this thread: an
+                        // awaited delay would resume through the form's message loop, which no
+                        // one runs while Main waits for this method.
                         label.Text = $"Waiting for previous installer to close... ({i + 1}s)";
                         Application.DoEvents();
-                        await Task.Delay(1000);
+                        System.Threading.Thread.Sleep(1000);
                     }
                 }
 

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace EagleInstaller.Tests
@@ -42,18 +43,11 @@ namespace EagleInstaller.Tests
         public void ReplacesItselfWithTheAdvertisedInstallerThenInstalls()
         {
             using var site = new TestSite();
-            var oldDir = Path.Combine(site.Root, "old");
-            Directory.CreateDirectory(oldDir);
-            var builtDir = Path.GetDirectoryName(TestSite.InstallerPath);
-            foreach (var file in Directory.GetFiles(builtDir).Where(f => f.EndsWith(".exe") || f.EndsWith(".dll")))
-            {
-                File.Copy(file, Path.Combine(oldDir, Path.GetFileName(file)));
-            }
             var oldBytes = File.ReadAllBytes(TestSite.InstallerPath);
             var newBytes = oldBytes.Concat(new byte[] { 1, 2, 3 }).ToArray();
             site.OfferInstaller(newBytes);
 
-            var oldPath = Path.Combine(oldDir, "EagleInstaller.exe");
+            var oldPath = CopyOfTheInstaller(site);
             var (_, output) = site.RunInstaller(oldPath, "");
 
             Assert.Equal(newBytes, File.ReadAllBytes(oldPath));
@@ -61,6 +55,38 @@ namespace EagleInstaller.Tests
             Assert.Equal(File.ReadAllBytes(site.Served("readme.txt")), File.ReadAllBytes(site.Installed("readme.txt")));
             Assert.Contains("Eagle0 stand-in started", output);
             Assert.False(Directory.Exists(Path.Combine(site.Temp, "fendatix_installer_update")), output);
+        }
+
+        [Fact]
+        public void ReplacementWaitsUntilTheOldInstallerIsFree()
+        {
+            using var site = new TestSite();
+            var oldPath = CopyOfTheInstaller(site);
+            // Out of reach for the first attempts, as while the old installer still holds it.
+            File.Move(oldPath, oldPath + ".held");
+            _ = Task.Delay(3000).ContinueWith(_ => File.Move(oldPath + ".held", oldPath));
+
+            var (_, output) = site.RunInstaller(TestSite.InstallerPath, $"--replace-installer \"{oldPath}\"");
+
+            Assert.True(File.Exists(oldPath + ".backup"), output);
+            Assert.Equal(File.ReadAllBytes(TestSite.InstallerPath), File.ReadAllBytes(oldPath));
+            Assert.Contains("Eagle0 stand-in started", output);
+        }
+
+        /// <summary>
+        /// Copies the built installer and its libraries to a folder of the site and returns the
+        /// copy's path.
+        /// </summary>
+        private static string CopyOfTheInstaller(TestSite site)
+        {
+            var oldDir = Path.Combine(site.Root, "old");
+            Directory.CreateDirectory(oldDir);
+            var builtDir = Path.GetDirectoryName(TestSite.InstallerPath);
+            foreach (var file in Directory.GetFiles(builtDir).Where(f => f.EndsWith(".exe") || f.EndsWith(".dll")))
+            {
+                File.Copy(file, Path.Combine(oldDir, Path.GetFileName(file)));
+            }
+            return Path.Combine(oldDir, "EagleInstaller.exe");
         }
     }
 }
