@@ -58,10 +58,13 @@ namespace EagleInstaller
 
             // Started before Application.Run so the update work proceeds while the message loop
             // shows the form. Application.Exit inside it ends the loop, and the task is then
-            // awaited. RunInstallerLogic catches all exceptions itself.
+            // awaited. When the user closes the window first, the task can never finish, as its
+            // continuations need the ended loop, so it is not awaited and the process exits.
+            // RunInstallerLogic catches all exceptions itself.
             var installerTask = RunInstallerLogic(mainForm, invitationCode);
             Application.Run(mainForm);
-            await installerTask;
+            if (installerTask.IsCompleted)
+                await installerTask;
         }
 
         static async Task RunInstallerLogic(MainForm mainForm, string invitationCode)

@@ -1,5 +1,8 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -37,6 +40,23 @@ namespace EagleInstaller.Tests
             Assert.True(File.Exists(site.Installed("manifest.txt")));
             Assert.Equal("{\"invitation_code\":\"AB12\"}", File.ReadAllText(site.Installed("invitation.json")));
             Assert.Contains("Eagle0 stand-in started", output);
+        }
+
+        [Fact]
+        public void ExitDuringTheUpdateEndsTheInstaller()
+        {
+            using var site = new TestSite();
+            // A server that takes the request and never answers keeps the update waiting.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            using var exitClick = Process.Start("xdotool", "search --sync --onlyvisible --name \"^Fendatix Installer$\" mousemove --window %1 530 410 click 1");
+
+            var (exitCode, output) = site.RunInstaller(CopyOfTheInstaller(site), "", $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/");
+            silent.Stop();
+
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Checking for installer updates...", output);
+            Assert.False(Directory.Exists(site.GameDir));
         }
 
         [Fact]

@@ -34,6 +34,9 @@ namespace EagleInstaller.Tests
 
             panel.Controls.OfType<Button>().Single().PerformClick();
             Assert.True(form.IsDisposed);
+            // Under Mono the closed window stays on the display until its messages are handled,
+            // where it would take the click meant for the installer's window in another test.
+            Application.DoEvents();
         }
     }
 }

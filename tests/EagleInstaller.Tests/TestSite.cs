@@ -59,10 +59,11 @@ namespace EagleInstaller.Tests
         }
 
         /// <summary>
-        /// Runs an installer with mono and returns its exit code and all that it, and every process
-        /// that inherited its output, printed before closing that output.
+        /// Runs an installer with mono against serverUrl, by default this site, and returns its exit
+        /// code and all that it, and every process that inherited its output, printed before closing
+        /// that output.
         /// </summary>
-        public (int ExitCode, string Output) RunInstaller(string exePath, string arguments)
+        public (int ExitCode, string Output) RunInstaller(string exePath, string arguments, string serverUrl = null)
         {
             var startInfo = new ProcessStartInfo("mono", $"\"{exePath}\" {arguments}")
             {
@@ -72,7 +73,7 @@ namespace EagleInstaller.Tests
             };
             startInfo.EnvironmentVariables["HOME"] = Home;
             startInfo.EnvironmentVariables["TMPDIR"] = Temp;
-            startInfo.EnvironmentVariables["EAGLE0_SERVER_URL"] = Url;
+            startInfo.EnvironmentVariables["EAGLE0_SERVER_URL"] = serverUrl ?? Url;
             startInfo.EnvironmentVariables.Remove("XDG_DATA_HOME");
             using var process = Process.Start(startInfo);
             var output = process.StandardOutput.ReadToEndAsync();
