@@ -425,8 +425,8 @@ namespace EagleInstaller
                 // to date.
                 if (versionLine != null && urlLine != null)
                 {
-                    var newVersion = versionLine.Split('=')[1].Trim();
-                    var newUrl = urlLine.Split('=')[1].Trim();
+                    var newVersion = versionLine.Split(new[] { '=' }, 2)[1].Trim();
+                    var newUrl = urlLine.Split(new[] { '=' }, 2)[1].Trim();
 
                     if (newVersion != CurrentInstallerVersion)
                     {
