@@ -7,20 +7,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Resources = System.Collections.Generic.Dictionary<string, string>;
 using ShaDictionary = System.Collections.Generic.Dictionary<string, string>;
-using Task = System.Threading.Tasks.Task;
-using Path = System.IO.Path;
-using Directory = System.IO.Directory;
-using File = System.IO.File;
-using HttpClient = System.Net.Http.HttpClient;
-using Stream = System.IO.Stream;
-using StreamReader = System.IO.StreamReader;
-using UTF8Encoding = System.Text.UTF8Encoding;
 using System.Diagnostics;
 using System.Reflection;
-using JsonSerializer = System.Text.Json.JsonSerializer;
-using JsonDocument = System.Text.Json.JsonDocument;
 using NSec.Cryptography;
 
 namespace EagleInstaller
