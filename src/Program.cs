@@ -1,14 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Http;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using NSec.Cryptography;
-using NSec.Cryptography.Formatting;
 using System.Windows.Forms;
-using System.Drawing;
 
 namespace EagleInstaller
 {
