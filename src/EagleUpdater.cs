@@ -550,7 +550,7 @@ namespace EagleInstaller
                 downloadResults.Where(fa => fa.Success)
                     .Select(fa => fa.Kvp)
                     .ToList()
-                    .ForEach(fa => existingFiles[fa.Key] = fa.Value);
+                    .ForEach(kvp => existingFiles[kvp.Key] = kvp.Value);
 
                 if (downloadResults.ToList().TrueForAll(fa => fa.Success))
                 {
